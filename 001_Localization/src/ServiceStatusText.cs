@@ -2,6 +2,7 @@ namespace Localization {
     using Localization;
     using System;
     using System.ServiceProcess;
+    using TorlevikApi;
 
     /// <summary>
     /// Maps service messages and run states to display text in the language read at start-up. Every
@@ -14,7 +15,7 @@ namespace Localization {
     /// Read once, when the type is first touched, so a later change of the system language shows
     /// only after a restart. Values other than Eng, Fra and Esp take the fallback paths below.
     /// </summary>
-    internal static MercatorApi.ApiLangues CurrentLanguage = MercatorApi.Api.OsLanguage();
+    internal static TorlevikApi.ApiLangues CurrentLanguage = TorlevikApi.Api.OsLanguage();
 
     /// <summary>
     /// The first match wins and unmatched text comes back as is. Each check decodes its key again,
@@ -24,7 +25,7 @@ namespace Localization {
     /// </summary>
     internal static string Translate(string text)
     {
-        if (CurrentLanguage == MercatorApi.ApiLangues.Eng)
+        if (CurrentLanguage == TorlevikApi.ApiLangues.Eng)
         {
             // Keys are compared with ordinal, case-sensitive string equality, so a difference in
             // case or spacing counts as no match.
@@ -79,7 +80,7 @@ namespace Localization {
             if (text == StringDecoder.Decode(4380)) return StringDecoder.Decode(4391);
             if (text == StringDecoder.Decode(4404)) return StringDecoder.Decode(4529);
         }
-        else if (CurrentLanguage == MercatorApi.ApiLangues.Fra)
+        else if (CurrentLanguage == TorlevikApi.ApiLangues.Fra)
         {
             // Returns the key's own text, so for this message the entry has the same result as
             // passing it through.
@@ -131,7 +132,7 @@ namespace Localization {
             if (text == StringDecoder.Decode(4380)) return StringDecoder.Decode(6813);
             if (text == StringDecoder.Decode(4404)) return StringDecoder.Decode(6828);
         }
-        else if (CurrentLanguage == MercatorApi.ApiLangues.Esp)
+        else if (CurrentLanguage == TorlevikApi.ApiLangues.Esp)
         {
             if (text == StringDecoder.Decode(1)) return StringDecoder.Decode(6966);
             if (text == StringDecoder.Decode(65)) return StringDecoder.Decode(7005);
@@ -193,7 +194,7 @@ namespace Localization {
     /// </summary>
     internal static string Translate(ServiceControllerStatus status)
     {
-        if (CurrentLanguage == MercatorApi.ApiLangues.Eng)
+        if (CurrentLanguage == TorlevikApi.ApiLangues.Eng)
         {
             if (status == ServiceControllerStatus.Paused) return StringDecoder.Decode(9449);
             if (status == ServiceControllerStatus.Running) return StringDecoder.Decode(9466);
@@ -204,7 +205,7 @@ namespace Localization {
             // rules.
             return status.ToString().ToLower();
         }
-        else if (CurrentLanguage == MercatorApi.ApiLangues.Fra)
+        else if (CurrentLanguage == TorlevikApi.ApiLangues.Fra)
         {
             if (status == ServiceControllerStatus.Paused) return StringDecoder.Decode(9578);
             if (status == ServiceControllerStatus.Running) return StringDecoder.Decode(9597);
@@ -213,7 +214,7 @@ namespace Localization {
             if (status == ServiceControllerStatus.StopPending) return StringDecoder.Decode(9672);
             return status.ToString().ToLower();
         }
-        else if (CurrentLanguage == MercatorApi.ApiLangues.Esp)
+        else if (CurrentLanguage == TorlevikApi.ApiLangues.Esp)
         {
             if (status == ServiceControllerStatus.Paused) return StringDecoder.Decode(9711);
             if (status == ServiceControllerStatus.Running) return StringDecoder.Decode(9732);

@@ -11,6 +11,7 @@ namespace Localization {
     using System.Management;
     using BrabeRa.eu.torlevik.webservice;
     using TorlevikCryptorEngine;
+    using Licensing;
 
     public class TrayServiceForm : Form
     {
@@ -108,7 +109,7 @@ namespace Localization {
             string fileIni = Api.AddBS(System.Windows.Forms.Application.StartupPath) + StringDecoder.Decode(16625);
             if (!System.IO.File.Exists(fileIni))
             {
-                // Execution continues after this message, so the default CustomPath stays in use
+                // Execution continues after this message, so the default BaseDirectory stays in use
                 // when the ini file is missing.
                 Api.Stop(StringDecoder.Decode(9985) + fileIni);
             }
@@ -118,32 +119,32 @@ namespace Localization {
                 string cs = inifileTorlevik.IniReadValue(StringDecoder.Decode(15411), StringDecoder.Decode(16676)).Trim();
                 if (cs != "")
                 {
-                    // Later paths append file names straight onto CustomPath, so the configured
+                    // Later paths append file names straight onto BaseDirectory, so the configured
                     // value goes through Api.AddBS, as StartupPath does above.
-                    AppSettings.CustomPath = Api.AddBS(cs);
+                    Activation.BaseDirectory = Api.AddBS(cs);
                 }
             }
 
             try
             {
-                Directory.CreateDirectory(AppSettings.CustomPath);
+                Directory.CreateDirectory(Activation.BaseDirectory);
             }
             catch (Exception e3)
             {
-                Api.Stop(StringDecoder.Decode(16697) + AppSettings.CustomPath + StringDecoder.Decode(16730) + e3.Message);
+                Api.Stop(StringDecoder.Decode(16697) + Activation.BaseDirectory + StringDecoder.Decode(16730) + e3.Message);
             }
 
             // Directory creation may have failed above with only a message shown, so existence is
             // checked before writing.
-            if (Directory.Exists(AppSettings.CustomPath))
+            if (Directory.Exists(Activation.BaseDirectory))
             {
                 // The certificate is written only if no copy exists, and write errors are ignored.
                 // An existing file is never replaced here; menuAddCA rewrites it.
-                if (!File.Exists(AppSettings.CustomPath + StringDecoder.Decode(13762)))
+                if (!File.Exists(Activation.BaseDirectory + StringDecoder.Decode(13762)))
                 {
                     try
                     {
-                        File.WriteAllBytes(AppSettings.CustomPath + StringDecoder.Decode(13762), Resources2.TorlevikShieldCA);
+                        File.WriteAllBytes(Activation.BaseDirectory + StringDecoder.Decode(13762), Resources2.TorlevikShieldCA);
                     }
                     catch
                     {
@@ -223,7 +224,7 @@ namespace Localization {
 
             try
             {
-                Process.Start(AppSettings.CustomPath);
+                Process.Start(Activation.BaseDirectory);
             }
             catch (Exception e2)
             {
@@ -241,16 +242,16 @@ namespace Localization {
                 {
                     string tf = Api.TmpFilename();
                     File.WriteAllBytes(tf, Resources2.TorlevikShieldCA);
-                    Api.UacMoveFile(tf, AppSettings.CustomPath + StringDecoder.Decode(13762), AppSettings.CustomPath + StringDecoder.Decode(13762), ServiceStatusText.CurrentLanguage);
+                    Api.UacMoveFile(tf, Activation.BaseDirectory + StringDecoder.Decode(13762), Activation.BaseDirectory + StringDecoder.Decode(13762), ServiceStatusText.CurrentLanguage);
                 }
                 else
                 {
-                    File.WriteAllBytes(AppSettings.CustomPath + StringDecoder.Decode(13762), Resources2.TorlevikShieldCA);
+                    File.WriteAllBytes(Activation.BaseDirectory + StringDecoder.Decode(13762), Resources2.TorlevikShieldCA);
                 }
 
-                if (File.Exists(AppSettings.CustomPath + StringDecoder.Decode(13762)))
+                if (File.Exists(Activation.BaseDirectory + StringDecoder.Decode(13762)))
                 {
-                    Api.Stop(AppSettings.CustomPath + StringDecoder.Decode(15500));
+                    Api.Stop(Activation.BaseDirectory + StringDecoder.Decode(15500));
                 }
             }
             catch (Exception e4)
@@ -259,7 +260,7 @@ namespace Localization {
             }
             // Checked again after the write attempt. A copy left by the constructor can still be
             // imported even if the write above failed.
-            if (File.Exists(AppSettings.CustomPath + StringDecoder.Decode(13762)))
+            if (File.Exists(Activation.BaseDirectory + StringDecoder.Decode(13762)))
             {
                 if (Api.Answer(ServiceStatusText.Translate(StringDecoder.Decode(4404))))
                 {
@@ -270,7 +271,7 @@ namespace Localization {
                         // below.
                         using (X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
                         {
-                            using (X509Certificate2 cert = new X509Certificate2(AppSettings.CustomPath + StringDecoder.Decode(13762)))
+                            using (X509Certificate2 cert = new X509Certificate2(Activation.BaseDirectory + StringDecoder.Decode(13762)))
                             {
                                 store.Open(OpenFlags.ReadWrite);
                                 store.Add(cert);
@@ -410,17 +411,17 @@ namespace Localization {
                 return;
             }
 
-            string reso = AppSettings.ReadLicenceKey(fileSourceEncrypt, null);
+            string reso = Activation.ComputeLicenseHash(fileSourceEncrypt, null);
             // An empty key means the selected file could not be read as a licence, and nothing is
             // built or requested.
             if (reso == "")
             {
-                Api.Stop(AppSettings.InvalidLicenceMessage);
+                Api.Stop(Activation.LastMessage);
                 return;
             }
 
             Api.WaitWindow(ServiceStatusText.Translate(StringDecoder.Decode(1247)));
-            string licenceMAC = AppSettings.GetMacAddress();
+            string licenceMAC = Activation.GetMacAddress();
 
             // Both licence submenu items share this handler. They are told apart only by comparing
             // the clicked item's text with the translated caption, so the two captions must
@@ -429,9 +430,9 @@ namespace Localization {
             if (((MenuItem)sender).Text == ServiceStatusText.Translate(StringDecoder.Decode(405)))
             {
                 string s = "";
-                s = s + StringDecoder.Decode(15761) + AppSettings.LicenceOwner + StringDecoder.Decode(15772);
-                s = s + StringDecoder.Decode(15785) + AppSettings.LicenceProduct + StringDecoder.Decode(15798);
-                s = s + StringDecoder.Decode(15813) + AppSettings.LicenceSerial + StringDecoder.Decode(15826);
+                s = s + StringDecoder.Decode(15761) + Activation.CustomerCode + StringDecoder.Decode(15772);
+                s = s + StringDecoder.Decode(15785) + Activation.ProductCode + StringDecoder.Decode(15798);
+                s = s + StringDecoder.Decode(15813) + Activation.LicenseKind + StringDecoder.Decode(15826);
                 s = s + StringDecoder.Decode(13594) + reso + StringDecoder.Decode(13611);
                 s = s + StringDecoder.Decode(15841) + licenceMAC + StringDecoder.Decode(15858);
                 // The hash covers every field built so far and is appended as the last field. Any
@@ -441,7 +442,7 @@ namespace Localization {
                 // The key is set only for the Encrypt call and is reset on both the error path and
                 // the success path.
                 CryptorEngine.SecurityKey = StringDecoder.Decode(15891);
-                string licenceFile = AppSettings.CustomPath + AppSettings.BuildLicenceFileName(AppSettings.LicenceOwner, AppSettings.LicenceProduct, AppSettings.LicenceSerial, false);
+                string licenceFile = Activation.BaseDirectory + Activation.BuildFileName(Activation.CustomerCode, Activation.ProductCode, Activation.LicenseKind, false);
                 licenceFile = Api.ForceExt(licenceFile, StringDecoder.Decode(15940));
 
                 OperatingSystem os = Environment.OSVersion;
@@ -500,7 +501,7 @@ namespace Localization {
 
             try
             {
-                reps = b1.TestLicence(AppSettings.LicenceOwner, AppSettings.LicenceProduct, AppSettings.LicenceSerial, Api.Xsha1(StringDecoder.Decode(16048) + AppSettings.LicenceOwner + StringDecoder.Decode(16051) + AppSettings.LicenceProduct + StringDecoder.Decode(15877)));
+                reps = b1.TestLicence(Activation.CustomerCode, Activation.ProductCode, Activation.LicenseKind, Api.Xsha1(StringDecoder.Decode(16048) + Activation.CustomerCode + StringDecoder.Decode(16051) + Activation.ProductCode + StringDecoder.Decode(15877)));
             }
             catch (Exception e1)
             {
@@ -562,7 +563,7 @@ namespace Localization {
                     return;
                 }
             }
-            string writeFilename = AppSettings.CustomPath + AppSettings.BuildLicenceFileName(AppSettings.LicenceOwner, AppSettings.LicenceProduct, AppSettings.LicenceSerial, false) + StringDecoder.Decode(16173);
+            string writeFilename = Activation.BaseDirectory + Activation.BuildFileName(Activation.CustomerCode, Activation.ProductCode, Activation.LicenseKind, false) + StringDecoder.Decode(16173);
 
             OperatingSystem os2 = Environment.OSVersion;
             string phonyFile = writeFilename;
@@ -617,7 +618,7 @@ namespace Localization {
             using (OpenFileDialog OpenFileDialog1 = new OpenFileDialog())
             {
                 OpenFileDialog1.Title = StringDecoder.Decode(15471);
-                OpenFileDialog1.InitialDirectory = AppSettings.CustomPath;
+                OpenFileDialog1.InitialDirectory = Activation.BaseDirectory;
                 OpenFileDialog1.Filter = StringDecoder.Decode(16239);
 
                 string selectedFile = "";
@@ -636,27 +637,27 @@ namespace Localization {
                 }
 
                 Api.WaitWindow(ServiceStatusText.Translate(StringDecoder.Decode(1247)));
-                string currentMacAdress = AppSettings.GetMacAddress();
+                string currentMacAdress = Activation.GetMacAddress();
                 Api.WaitClear();
                 // Files with this ending are tried first as activation files. If that fails, or
                 // the ending differs, the contents are read as text and passed to
                 // InstallActivationText. The ending check is case-sensitive.
                 if (selectedFile.EndsWith(StringDecoder.Decode(14578)))
                 {
-                    if (AppSettings.InstallActivationFile(selectedFile, currentMacAdress, DateTime.Now, null, null, null))
+                    if (Activation.VerifyCertificate(selectedFile, currentMacAdress, DateTime.Now, null, null, null))
                     {
                         Api.Stop(ServiceStatusText.Translate(StringDecoder.Decode(2820)));
                         return;
                     }
                 }
-                if (AppSettings.InstallActivationText(Api.FileToStr(selectedFile), currentMacAdress, DateTime.Now))
+                if (Activation.VerifySignedLicense(Api.FileToStr(selectedFile), currentMacAdress, DateTime.Now))
                 {
                     Api.Stop(ServiceStatusText.Translate(StringDecoder.Decode(2820)));
                     return;
                 }
                 // LastActivationError is appended after the attempt above, so it holds the reason
                 // for the text-install failure.
-                Api.Stop(ServiceStatusText.Translate(StringDecoder.Decode(2920)) + StringDecoder.Decode(12624) + ServiceStatusText.Translate(AppSettings.LastActivationError) + StringDecoder.Decode(10020));
+                Api.Stop(ServiceStatusText.Translate(StringDecoder.Decode(2920)) + StringDecoder.Decode(12624) + ServiceStatusText.Translate(Activation.ValidationMessage) + StringDecoder.Decode(10020));
             }
         }
 

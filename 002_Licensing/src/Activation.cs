@@ -574,7 +574,7 @@ namespace Licensing
             }
         }
 
-        private static string GetMacAddress()
+        internal static string GetMacAddress()
         {
             if (ReadPswSetting("MACADRESS").ToUpper() == "JA")
                 return "00-00-00-00-00-00";
@@ -681,7 +681,7 @@ namespace Licensing
         private static string ReadPswSetting(string key)
         {
             string c = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            int lastDot = c.LastIndexOf("\\");
+            int lastDot = c.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
             string iniPath = c.Substring(0, lastDot) + "\\psw.ini";
             if (!System.IO.File.Exists(iniPath))
                 return "";
