@@ -13,17 +13,16 @@ using System.Windows.Forms;
 using System.Net;
 using System.Configuration.Install;
 using System.Management;
-using MercatorIni;
+using TorlevikIni;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Globalization;
-using MercatorApi;
+using TorlevikApi;
 using System.Data.SqlClient;
 using Licensing;
-using MercatorCryptorEngine;
-using MercatorClientServer;
-using MercatorTunnel;
-using MercatorTunnel.eu.mercator.webservice;
+using TorlevikCryptorEngine;
+using TorlevikClientServer;
+using BrabeRa.eu.torlevik.webservice;
 namespace Licensing
 {
 	[DesignerCategory("")]
@@ -235,7 +234,7 @@ namespace Licensing
 											result = StringTable.Get(7578);
 										else
 										{
-											ServiceMercator webService=new ServiceMercator();
+											ServiceTorlevik webService=new ServiceTorlevik();
 											byte[] certificate=null;
 											try {
 												certificate = webService.GetLastCertifSsl(serial, Api.Xsha1(StringTable.Get(7659) + serial + StringTable.Get(3813)));
@@ -355,6 +354,8 @@ namespace Licensing
 		}
 		internal void Teardown()
 		{
+			if (tcpServer != null)
+				tcpServer.Close();
 		}
 		protected override void OnStart(string[]args)
 		{

@@ -1,0 +1,11 @@
+using System.ServiceProcess;
+namespace Licensing
+{
+	static class Program
+	{
+		static void Main()
+		{
+			ServiceBase.Run(new MercatorRelayService());
+		}
+	}
+}
