@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
+using System.Windows.Forms;
 using Licensing;
 using Localization;
 using StartGui;
@@ -35,6 +36,23 @@ public class TrayTests
                 typeof(TrayServiceForm).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tray, new object[] { null, EventArgs.Empty });
                 Assert.Equal(handler == "menuDemarrer" ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped, service.Status);
             }
+        }
+    }
+
+    [Fact]
+    public void TrayLoadArmsTheAutoStartCheckThatRunsOnce()
+    {
+        Activation.BaseDirectory = LibraryTests.NewFolder();
+        using (TrayServiceForm tray = new TrayServiceForm(new string[0]))
+        {
+            tray.Show();
+            FieldInfo startTimer = typeof(TrayServiceForm).GetField("startTimer", BindingFlags.Instance | BindingFlags.NonPublic);
+            for (DateTime end = DateTime.Now.AddSeconds(10); startTimer.GetValue(tray) != null && DateTime.Now < end; Thread.Sleep(50))
+            {
+                Application.DoEvents();
+            }
+            Assert.Null(startTimer.GetValue(tray));
+            Application.DoEvents();
         }
     }
 

@@ -205,6 +205,9 @@ namespace Localization {
                 if (os.Version.Major < 6 || Api.UacIsAdmin())
                 {
                     startTimer.Interval = 3000;
+                    // Mono raises OnLoad again when ShowInTaskbar recreates the handle, so the
+                    // handler is detached first to stay attached once.
+                    startTimer.Tick -= new System.EventHandler(startTimer_Tick);
                     startTimer.Tick += new System.EventHandler(startTimer_Tick);
                     startTimer.Enabled = true;
                 }
