@@ -110,6 +110,20 @@ public class LibraryTests
     }
 
     [Fact]
+    public void FileDownloaderSavesTheFileNamedByTheAddressIntoTheFolder()
+    {
+        string source = NewFolder() + "main.exe";
+        File.WriteAllText(source, "new version");
+        string folder = NewFolder();
+        ManualResetEvent completed = new ManualResetEvent(false);
+        FileDownloader downloader = new FileDownloader();
+        downloader.DownloadCompleted += (sender, e) => completed.Set();
+        downloader.DownloadAsync(new Uri(source).AbsoluteUri, folder);
+        Assert.True(completed.WaitOne(10000));
+        Assert.Equal("new version", File.ReadAllText(folder + "main.exe"));
+    }
+
+    [Fact]
     public void ServerRaisesOnReadOncePerDelimitedMessageThenOnCloseAndCloses()
     {
         List<string> messages = new List<string>();
