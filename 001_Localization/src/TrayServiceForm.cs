@@ -24,6 +24,9 @@ namespace Localization {
         public TrayServiceForm(string[] args)
         {
             Application.EnableVisualStyles();
+            // Set before the handle exists: changing it later recreates the handle, and Mono then
+            // raises OnLoad a second time.
+            ShowInTaskbar = false;
             // Stops HttpWebRequest-based calls, including the web service proxy, from sending an
             // Expect: 100-continue header and waiting for an interim reply before the body.
             ServicePointManager.Expect100Continue = false;
@@ -180,7 +183,6 @@ namespace Localization {
             // Hidden before base.OnLoad, so this form never appears; the tray icon is the only
             // interface.
             Visible = false;
-            ShowInTaskbar = false;
             base.OnLoad(e);
 
             ServiceController srv = new ServiceController(StringDecoder.Decode(15471), StringDecoder.Decode(14575));
@@ -205,9 +207,6 @@ namespace Localization {
                 if (os.Version.Major < 6 || Api.UacIsAdmin())
                 {
                     startTimer.Interval = 3000;
-                    // Mono raises OnLoad again when ShowInTaskbar recreates the handle, so the
-                    // handler is detached first to stay attached once.
-                    startTimer.Tick -= new System.EventHandler(startTimer_Tick);
                     startTimer.Tick += new System.EventHandler(startTimer_Tick);
                     startTimer.Enabled = true;
                 }

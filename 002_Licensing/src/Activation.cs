@@ -24,7 +24,7 @@ namespace Licensing
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "GetVersionEx")]
         private static extern bool GetVersionEx(ref Activation.OsVersionInfo osVersionInfo);
 
-        internal static string BaseDirectory = TorlevikApi.Api.AddBS(System.Windows.Forms.Application.StartupPath) + "sys.dll";
+        internal static string BaseDirectory = TorlevikApi.Api.AddBS(TorlevikApi.Api.AddBS(System.Windows.Forms.Application.StartupPath) + "sys.dll");
         internal static List<Activation.ReplacementPair> PrimaryPathMap = null;
         internal static List<Activation.ReplacementPair> SecondaryPathMap = null;
         internal static string CustomerCode = "";
