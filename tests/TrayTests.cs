@@ -179,4 +179,20 @@ public class TrayTests
             Thread.CurrentThread.CurrentUICulture = saved;
         }
     }
+
+    [Fact]
+    public void WizardVersionCheckMarksFilesThatAreNotThereForDownload()
+    {
+        using (WizardForm wizard = new WizardForm())
+        {
+            wizard.Show();
+            string result = D(18945) + "2.0" + D(18992) + D(19041) + "2.0" + D(19080);
+            object e = Activator.CreateInstance(typeof(System.Net.DownloadStringCompletedEventArgs), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { result, null, false, null }, null);
+            typeof(UpdateForm).GetMethod("OnVersionInfoDownloaded", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(wizard.pages[0], new object[] { null, e });
+            FileCheckPanel files = (FileCheckPanel)wizard.pages[1];
+            Assert.Equal(1, wizard.currentIndex);
+            Assert.True(files.mainFileCheckBox.Checked);
+            Assert.True(files.secondaryFileCheckBox.Checked);
+        }
+    }
 }
