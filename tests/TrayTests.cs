@@ -188,7 +188,7 @@ public class TrayTests
             wizard.Show();
             string result = D(18945) + "2.0" + D(18992) + D(19041) + "2.0" + D(19080);
             object e = Activator.CreateInstance(typeof(System.Net.DownloadStringCompletedEventArgs), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { result, null, false, null }, null);
-            typeof(UpdateForm).GetMethod("OnVersionInfoDownloaded", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(wizard.pages[0], new object[] { null, e });
+            typeof(UpdateForm).GetMethod("OnVersionInfoDownloaded", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(wizard.pages[0], new object[] { new System.Net.WebClient(), e });
             FileCheckPanel files = (FileCheckPanel)wizard.pages[1];
             Assert.Equal(1, wizard.currentIndex);
             Assert.True(files.mainFileCheckBox.Checked);
