@@ -82,6 +82,10 @@ namespace Localization {
                 {
                     return;
                 }
+                finally
+                {
+                    srv1.Dispose();
+                }
 
                 if (status == ServiceControllerStatus.Running)
                 {
