@@ -89,7 +89,7 @@ namespace StartGui
                 }
                 else if (s == "Previous")
                 {
-                    return "Vorige";
+                    return "Zurück";
                 }
                 else if (s == "Next")
                 {
