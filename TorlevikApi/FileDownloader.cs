@@ -8,14 +8,14 @@ namespace TorlevikApi
         public int ProgressPercentage;
     }
 
-    public delegate void OperationCompletedEventHandler06(object sender, DownloadProgressEventArgs e);
+    public delegate void DownloadProgressEventHandler(object sender, DownloadProgressEventArgs e);
 
     /// <summary>
     /// Downloads one file into a folder, under the name that ends its address.
     /// </summary>
     public class FileDownloader
     {
-        public event OperationCompletedEventHandler06 ProgressChanged;
+        public event DownloadProgressEventHandler ProgressChanged;
         public event EventHandler DownloadCompleted;
 
         public void DownloadAsync(string url, string folder)
