@@ -55,9 +55,9 @@ namespace Localization {
                 // While a handler has enableMenu cleared, every item is disabled and the service
                 // is not queried. This keeps a second action from starting during a modal dialog
                 // or elevation prompt.
-                foreach (MenuItem oRemoveMenu in cm.MenuItems)
+                foreach (MenuItem oMenuItem in cm.MenuItems)
                 {
-                    oRemoveMenu.Enabled = enableMenu;
+                    oMenuItem.Enabled = enableMenu;
                 }
                 if (!enableMenu)
                 {
@@ -190,7 +190,7 @@ namespace Localization {
             base.OnLoad(e);
 
             ServiceController srv = new ServiceController(StringDecoder.Decode(15471), StringDecoder.Decode(14575));
-            bool b = false;
+            bool statusUnreadable = false;
             ServiceControllerStatus st = ServiceControllerStatus.Stopped;
             try
             {
@@ -198,17 +198,15 @@ namespace Localization {
             }
             catch
             {
-                b = true;
+                statusUnreadable = true;
             }
-
-            OperatingSystem os = Environment.OSVersion;
 
             // Auto-start is armed only if the status could be read and is Stopped. It also
             // requires that the service can be started without an elevation prompt: either before
             // Vista or already an administrator.
-            if (!b && st == ServiceControllerStatus.Stopped)
+            if (!statusUnreadable && st == ServiceControllerStatus.Stopped)
             {
-                if (os.Version.Major < 6 || Api.UacIsAdmin())
+                if (Environment.OSVersion.Version.Major < 6 || Api.UacIsAdmin())
                 {
                     startTimer.Interval = 3000;
                     startTimer.Tick += new System.EventHandler(startTimer_Tick);
@@ -325,7 +323,7 @@ namespace Localization {
                 sApropos.warningLabel.Text = e2.Message;
             }
 
-            DialogResult Result = sApropos.ShowDialog();
+            sApropos.ShowDialog();
             sApropos.Dispose();
         }
 
@@ -451,13 +449,12 @@ namespace Localization {
                 string licenceFile = Activation.BaseDirectory + Activation.BuildFileName(Activation.CustomerCode, Activation.ProductCode, Activation.LicenseKind, false);
                 licenceFile = Api.ForceExt(licenceFile, StringDecoder.Decode(15940));
 
-                OperatingSystem os = Environment.OSVersion;
                 string licenceFileWrite = licenceFile;
 
                 // On Windows Vista and later, a non-administrator writes to a temporary file
                 // first. The file is then moved into place through an elevated UacMoveFile. Before
                 // Vista there is no UAC, so the file is written directly.
-                if (os.Version.Major >= 6)
+                if (Environment.OSVersion.Version.Major >= 6)
                 {
                     if (!Api.UacIsAdmin())
                     {
@@ -480,16 +477,16 @@ namespace Localization {
 
                 Api.WaitClear();
                 // continue si ok
-                bool b2 = true;
+                bool licenceMoved = true;
                 if (licenceFileWrite != licenceFile)
                 {
-                    b2 = Api.UacMoveFile(licenceFileWrite, licenceFile, ServiceStatusText.Translate(StringDecoder.Decode(1349)) + StringDecoder.Decode(16036) + licenceFile + StringDecoder.Decode(16041), ServiceStatusText.CurrentLanguage);
+                    licenceMoved = Api.UacMoveFile(licenceFileWrite, licenceFile, ServiceStatusText.Translate(StringDecoder.Decode(1349)) + StringDecoder.Decode(16036) + licenceFile + StringDecoder.Decode(16041), ServiceStatusText.CurrentLanguage);
                 }
 
                 // Success is reported only when the move succeeded, or none was needed, and the
                 // target file actually exists. Otherwise the failure message names the intended
                 // path.
-                if (b2)
+                if (licenceMoved)
                 {
                     if (File.Exists(licenceFile))
                     {
@@ -502,12 +499,12 @@ namespace Localization {
             }
 
             Api.WaitWindow(ServiceStatusText.Translate(StringDecoder.Decode(1912)));
-            ServiceTorlevik b1 = new ServiceTorlevik();
+            ServiceTorlevik webService = new ServiceTorlevik();
             string reps = "";
 
             try
             {
-                reps = b1.TestLicence(Activation.CustomerCode, Activation.ProductCode, Activation.LicenseKind, Api.Xsha1(StringDecoder.Decode(16048) + Activation.CustomerCode + StringDecoder.Decode(16051) + Activation.ProductCode + StringDecoder.Decode(15877)));
+                reps = webService.TestLicence(Activation.CustomerCode, Activation.ProductCode, Activation.LicenseKind, Api.Xsha1(StringDecoder.Decode(16048) + Activation.CustomerCode + StringDecoder.Decode(16051) + Activation.ProductCode + StringDecoder.Decode(15877)));
             }
             catch (Exception e1)
             {
@@ -533,7 +530,7 @@ namespace Localization {
 
             Api.WaitWindow(ServiceStatusText.Translate(StringDecoder.Decode(2118)));
 
-            byte[] byte2 = null;
+            byte[] certificate = null;
             string datagram = "";
             datagram = datagram + StringDecoder.Decode(13718) + reps + StringDecoder.Decode(16107);
             datagram = datagram + StringDecoder.Decode(15841) + licenceMAC + StringDecoder.Decode(15858);
@@ -547,7 +544,7 @@ namespace Localization {
             CryptorEngine.SecurityKey = StringDecoder.Decode(15891);
             try
             {
-                byte2 = b1.GetCertifSsl(CryptorEngine.Encrypt(datagram, false));
+                certificate = webService.GetCertifSsl(CryptorEngine.Encrypt(datagram, false));
             }
             catch (Exception e2)
             {
@@ -560,21 +557,20 @@ namespace Localization {
             // A reply that starts with this four-byte marker is an error text rather than file
             // content. The text after the marker is translated and shown, and nothing is written.
             // Length > 4 ensures the marker and at least one more byte are present.
-            if (byte2.Length > 4)
+            if (certificate.Length > 4)
             {
-                if (byte2[0] == 69 && byte2[1] == 82 && byte2[2] == 82 && byte2[3] == 61)
+                if (certificate[0] == 69 && certificate[1] == 82 && certificate[2] == 82 && certificate[3] == 61)
                 {
                     Api.WaitClear();
-                    Api.Stop(ServiceStatusText.Translate(Api.BytesToString(byte2, Encoding.UTF8).Substring(4)));
+                    Api.Stop(ServiceStatusText.Translate(Api.BytesToString(certificate, Encoding.UTF8).Substring(4)));
                     return;
                 }
             }
             string writeFilename = Activation.BaseDirectory + Activation.BuildFileName(Activation.CustomerCode, Activation.ProductCode, Activation.LicenseKind, false) + StringDecoder.Decode(16173);
 
-            OperatingSystem os2 = Environment.OSVersion;
             string phonyFile = writeFilename;
 
-            if (os2.Version.Major >= 6)
+            if (Environment.OSVersion.Version.Major >= 6)
             {
                 if (!Api.UacIsAdmin())
                 {
@@ -584,7 +580,7 @@ namespace Localization {
 
             try
             {
-                File.WriteAllBytes(phonyFile, byte2);
+                File.WriteAllBytes(phonyFile, certificate);
             }
             catch (Exception e3)
             {
@@ -594,12 +590,12 @@ namespace Localization {
             }
             Api.WaitClear();
 
-            bool sh1 = true;
+            bool certificateMoved = true;
             if (phonyFile != writeFilename)
             {
-                sh1 = Api.UacMoveFile(phonyFile, writeFilename, ServiceStatusText.Translate(StringDecoder.Decode(2316)) + StringDecoder.Decode(16036) + writeFilename + StringDecoder.Decode(16041), ServiceStatusText.CurrentLanguage);
+                certificateMoved = Api.UacMoveFile(phonyFile, writeFilename, ServiceStatusText.Translate(StringDecoder.Decode(2316)) + StringDecoder.Decode(16036) + writeFilename + StringDecoder.Decode(16041), ServiceStatusText.CurrentLanguage);
             }
-            if (sh1)
+            if (certificateMoved)
             {
                 // As with the local licence file, a true result from the move is not taken alone
                 // as success; the file must also be present.
@@ -615,11 +611,11 @@ namespace Localization {
         private void menuActivation(object sender, EventArgs e)
         {
             enableMenu = false;
-            certMenuSaveGenerationFile(sender, e);
+            menuInstallActivation(sender, e);
             enableMenu = true;
         }
 
-        private void certMenuSaveGenerationFile(object sender, EventArgs e)
+        private void menuInstallActivation(object sender, EventArgs e)
         {
             using (OpenFileDialog OpenFileDialog1 = new OpenFileDialog())
             {
@@ -647,7 +643,7 @@ namespace Localization {
                 Api.WaitClear();
                 // Files with this ending are tried first as activation files. If that fails, or
                 // the ending differs, the contents are read as text and passed to
-                // InstallActivationText. The ending check is case-sensitive.
+                // VerifySignedLicense. The ending check is case-sensitive.
                 if (selectedFile.EndsWith(StringDecoder.Decode(14578)))
                 {
                     if (Activation.VerifyCertificate(selectedFile, currentMacAdress, DateTime.Now, null, null, null))
@@ -661,7 +657,7 @@ namespace Localization {
                     Api.Stop(ServiceStatusText.Translate(StringDecoder.Decode(2820)));
                     return;
                 }
-                // LastActivationError is appended after the attempt above, so it holds the reason
+                // ValidationMessage is appended after the attempt above, so it holds the reason
                 // for the text-install failure.
                 Api.Stop(ServiceStatusText.Translate(StringDecoder.Decode(2920)) + StringDecoder.Decode(12624) + ServiceStatusText.Translate(Activation.ValidationMessage) + StringDecoder.Decode(10020));
             }
@@ -686,7 +682,7 @@ namespace Localization {
 
             using (WizardForm wizard = new WizardForm())
             {
-                DialogResult reso = wizard.ShowDialog();
+                wizard.ShowDialog();
             }
             enableMenu = true;
         }
