@@ -19,7 +19,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Globalization;
 using TorlevikApi;
 using System.Data.SqlClient;
-using Licensing;
 using TorlevikCryptorEngine;
 using TorlevikClientServer;
 using BrabeRa.eu.torlevik.webservice;

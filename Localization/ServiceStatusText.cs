@@ -1,5 +1,4 @@
 namespace Localization {
-    using Localization;
     using System;
     using System.ServiceProcess;
     using TorlevikApi;
