@@ -178,7 +178,7 @@ namespace Localization {
         public static void Main(string[] args)
         {
             Bootstrapper.Initialize();
-            RuntimeSetup.Configure();
+            Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new TrayServiceForm(args));
         }
 
